@@ -8,7 +8,7 @@ using System.Threading;
 using DMXLIB;
 using org.symefen.lumos.Kernel.DMX;
 
-var factory = new NodleUsbInterfaceFactroy();
+var factory = new NodleUsbInterfaceFactory();
 foreach (var metadata in factory.GetInterfaces())
 {
   Console.WriteLine("{0} {1}", metadata.ModelID, metadata.SerialNr);

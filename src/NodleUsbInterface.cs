@@ -31,7 +31,7 @@ namespace org.symefen.lumos.Kernel.DMX
     public static readonly string PInterframetime = I18N.T._("Set Interframetime");
     public static readonly string PStoreEEPROM = I18N.T._("Store configuration permanently");
 
-    private readonly NodleUsbInterfaceFactroy parent;
+    private readonly NodleUsbInterfaceFactory parent;
     private NodleWrapper.TSerial serial = new NodleWrapper.TSerial();
     private bool _useFifoMode = false;
     private bool _useHeartbeat = false;
@@ -53,7 +53,7 @@ namespace org.symefen.lumos.Kernel.DMX
     private readonly byte[] BufferInManaged;
     private readonly IntPtr BufferIn;
 
-    public NodleUsbInterface(DMXInterfaceMetadata metadata, NodleUsbInterfaceFactroy parent)
+    public NodleUsbInterface(DMXInterfaceMetadata metadata, NodleUsbInterfaceFactory parent)
       : base(metadata, modeFader: false)
     {
 

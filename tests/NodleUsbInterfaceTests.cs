@@ -13,7 +13,7 @@ namespace NodleUsb.Tests
   // One class, so that the tests take the driver's shared interfaces one after another.
   public class NodleUsbInterfaceTests
   {
-    private readonly NodleUsbInterfaceFactroy factory = new NodleUsbInterfaceFactroy();
+    private readonly NodleUsbInterfaceFactory factory = new NodleUsbInterfaceFactory();
 
     private NodleUsbInterface Create(string serialNr)
     {

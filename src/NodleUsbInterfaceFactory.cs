@@ -8,7 +8,7 @@ namespace org.symefen.lumos.Kernel.DMX
   // ---------------------------------------------------------------------
   // The plug-in's start: lists the connected Nodle interfaces, creates them,
   // and hands the driver's input block changes on to them.
-  public class NodleUsbInterfaceFactroy
+  public class NodleUsbInterfaceFactory
   {
     private static readonly string[] ModelIDs = new string[] { null, "Nodle U1", "Nodle U2", "Nodle R4S" };
     private const string NoSerial = "0000000000000000";
@@ -17,7 +17,7 @@ namespace org.symefen.lumos.Kernel.DMX
 
     private readonly NodleWrapper.InputChangeBlockDelegate _inputChangeBlockDelegate;
 
-    public NodleUsbInterfaceFactroy()
+    public NodleUsbInterfaceFactory()
     {
       _inputChangeBlockDelegate = (NodleWrapper.InputChangeBlockDelegate)InputChangeBlock;
       NodleWrapper.RegisterInputChangeBlockNotification(_inputChangeBlockDelegate);
