@@ -79,7 +79,7 @@ namespace org.symefen.lumos.Kernel.DMX
       this.parent = parent;
       this.parent.NodleInputChangeBlock += this.DmxInChangedBlock;
 
-      _heartbeatDelegate = (NodleWrapper.HeartbeatDelegate)HeartbeatFired;
+      _heartbeatDelegate = HeartbeatFired;
     }
 
 

@@ -19,7 +19,7 @@ namespace org.symefen.lumos.Kernel.DMX
 
     public NodleUsbInterfaceFactory()
     {
-      _inputChangeBlockDelegate = (NodleWrapper.InputChangeBlockDelegate)InputChangeBlock;
+      _inputChangeBlockDelegate = InputChangeBlock;
       NodleWrapper.RegisterInputChangeBlockNotification(_inputChangeBlockDelegate);
     }
 
